@@ -1,0 +1,23 @@
+using Crestron.RAD.Common.BasicDriver;
+using Crestron.RAD.Common.Interfaces;
+using Crestron.RAD.Common.Transports;
+using Crestron.RAD.DeviceTypes.AudioVideoSwitcher;
+using Janus.Crestron.AudioControl.DirectorSeries;
+
+namespace AVSwitchHome
+{
+    public class AVSwitchHome : AAudioVideoSwitcher, ITcp, ISerial
+    {
+        protected AVSwitcher.Models _model;
+
+        protected AVSwitchHome()
+            : base()
+        {
+        }
+
+        int ITcp.Port
+        {
+            get { return Port; }
+        }
+    }
+}

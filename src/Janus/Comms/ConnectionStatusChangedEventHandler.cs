@@ -1,0 +1,4 @@
+namespace Janus.Comms
+{
+    delegate void ConnectionStatusChangedEventHandler(bool isConnected);
+}

@@ -1,0 +1,4 @@
+namespace Janus.Comms
+{
+    delegate void ErrorFromHTTPEventHandler(HTTPReq request, int statusCode, string content);
+}

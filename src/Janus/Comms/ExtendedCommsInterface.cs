@@ -1,0 +1,7 @@
+namespace Janus.Comms
+{
+    interface ExtendedCommsInterface : CommsInterface
+    {
+        void SendData(object msg);
+    }
+}

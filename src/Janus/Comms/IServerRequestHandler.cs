@@ -1,0 +1,7 @@
+namespace Janus.Comms
+{
+    interface IServerRequestHandler
+    {
+        void HandleResponse(string response);
+    }
+}

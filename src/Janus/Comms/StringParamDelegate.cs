@@ -1,0 +1,6 @@
+using Crestron.SimplSharp;
+
+namespace Janus.Comms
+{
+    delegate void StringParamDelegate(SimplSharpString str);
+}

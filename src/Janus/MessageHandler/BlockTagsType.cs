@@ -1,0 +1,11 @@
+namespace Janus.MessageHandler
+{
+    enum BlockTagsType
+    {
+        SINGLE,
+        BLOCKSTART,
+        BLOCKEND,
+        INBLOCK,
+        NONE,
+    }
+}

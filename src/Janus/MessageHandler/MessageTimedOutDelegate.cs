@@ -1,0 +1,4 @@
+namespace Janus.MessageHandler
+{
+    delegate void MessageTimedOutDelegate(MessageItem msg);
+}

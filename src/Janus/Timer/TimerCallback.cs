@@ -1,0 +1,4 @@
+namespace Janus.Timer
+{
+    delegate void TimerCallback(AsyncTimer firedBy);
+}
