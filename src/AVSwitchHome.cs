@@ -1,3 +1,4 @@
+using System.Net;
 using Crestron.RAD.Common.BasicDriver;
 using Crestron.RAD.Common.Interfaces;
 using Crestron.RAD.Common.Transports;
@@ -13,6 +14,13 @@ namespace AVSwitchHome
         protected AVSwitchHome()
             : base()
         {
+        }
+
+        public void Initialize(IPAddress ipAddress, int port)
+        {
+            TcpTransport transport = new TcpTransport();
+            Protocol = new AVSwitchHome_Protocol(_model, transport, Id, ipAddress.ToString(), port);
+            Protocol.Initialize(DriverData);
         }
 
         int ITcp.Port

@@ -127,7 +127,7 @@ namespace Janus.Comms
             string path = uri.AbsolutePath;
 
             // MD5
-            Crestron.SimplSharp.Cryptography.MD5 md5 = Crestron.SimplSharp.Cryptography.MD5.Create();
+            global::Crestron.SimplSharp.Cryptography.MD5 md5 = global::Crestron.SimplSharp.Cryptography.MD5.Create();
 
             // HA1 = username:realm:password
             byte[] ha1 = md5.ComputeHash(Encoding.UTF8.GetBytes(Username + ":" + realm + ":" + Password));
@@ -181,7 +181,7 @@ namespace Janus.Comms
         /// <returns></returns>
         protected string GenerateRandomNonce()
         {
-            var rand = new Crestron.SimplSharp.Cryptography.RNGCryptoServiceProvider();
+            var rand = new global::Crestron.SimplSharp.Cryptography.RNGCryptoServiceProvider();
             byte[] bytes = new byte[8];
             rand.GetBytes(bytes);
             return GetHexString(bytes);
