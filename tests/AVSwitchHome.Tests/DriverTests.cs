@@ -123,6 +123,10 @@ namespace AVSwitchHome.Tests
             Assert.Equal(0, _amp.Connections);
         }
 
+    }
+
+    public class AVSwitcherRuleTests
+    {
         /// <summary>An AVSwitcher of the given model that has no amplifier.</summary>
         private static AVSwitcher Unconnected(List<string> calls, AVSwitcher.Models model)
         {
