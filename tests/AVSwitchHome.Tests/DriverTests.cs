@@ -122,7 +122,6 @@ namespace AVSwitchHome.Tests
             Assert.False(_driver.Protocol.IsConnected);
             Assert.Equal(0, _amp.Connections);
         }
-
     }
 
     public class AVSwitcherRuleTests
