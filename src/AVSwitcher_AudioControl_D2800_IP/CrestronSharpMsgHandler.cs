@@ -55,10 +55,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       set
       {
         _pollTime = value;
-        if (_state == CONNECTED)
-        {
-          _pollTimer.Start(_pollTime);
-        }
+        _startPolling();
       }
     }
 
@@ -168,7 +165,13 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
     void _onPollTimer(AsyncTimer firedBy)
     {
       _owner.MessageSendHeartbeat();
-      if (_state == CONNECTED)
+      _startPolling();
+    }
+
+    /// <summary>the next heartbeat, while the connection is up and a poll time is set</summary>
+    void _startPolling()
+    {
+      if (_state == CONNECTED && _pollTime > 0)
       {
         _pollTimer.Start(_pollTime);
       }
@@ -185,7 +188,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
 
       if (isConnected)
       {
-        _pollTimer.Start(_pollTime);
+        _startPolling();
         _sendNext();
         return;
       }
