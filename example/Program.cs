@@ -61,9 +61,9 @@ namespace Example
                 else if (command == "show")
                 {
                     Console.WriteLine((protocol.IsConnected ? "connected" : "not connected") + ", port " + ((ITcp)driver).Port);
-                    for (int n = 1; protocol.GetExtenderByApiIdentifier("OUTPUT#" + n) != null; n++)
+                    AudioVideoExtender extender;
+                    for (int n = 1; (extender = protocol.GetExtenderByApiIdentifier("OUTPUT#" + n)) != null; n++)
                     {
-                        AudioVideoExtender extender = protocol.GetExtenderByApiIdentifier("OUTPUT#" + n);
                         Console.WriteLine(extender.ApiIdentifier + " " + extender.Name + ": volume " + extender.VolumePercent
                             + "%, bass " + extender.BassPercent + "%, treble " + extender.TreblePrecent + "%");
                     }
