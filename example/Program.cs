@@ -12,7 +12,7 @@ namespace Example
     public static class Program
     {
         private const string Usage = "commands: route INPUT#n|- OUTPUT#n | power OUTPUT#n on|off | volume OUTPUT#n V | "
-            + "bass OUTPUT#n PERCENT | treble OUTPUT#n PERCENT | attr ID VALUE... | show | quit";
+            + "bass OUTPUT#n PERCENT | treble OUTPUT#n PERCENT | attr ID VALUE... | log on|off | show | quit";
 
         public static void Main(string[] args)
         {
@@ -27,7 +27,9 @@ namespace Example
                 string[] words = line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                 string command = words.Length > 0 ? words[0] : "";
                 AudioVideoExtender output = words.Length == 3 ? protocol.GetExtenderByApiIdentifier(words[1]) : null;
-                if (command == "route" && words.Length == 3)
+                // route's first identifier is its input, looked up as output is
+                if (command == "route" && words.Length == 3 && (words[1] == "-" || output != null)
+                    && protocol.GetExtenderByApiIdentifier(words[2]) != null)
                 {
                     protocol.RouteAudioInput(words[1] == "-" ? null : words[1], words[2]);
                 }
@@ -57,6 +59,10 @@ namespace Example
                 else if (command == "attr" && words.Length > 2)
                 {
                     protocol.SetUserAttribute(words[1], string.Join(" ", words, 2, words.Length - 2).Trim('"'));
+                }
+                else if (command == "log" && words.Length == 2)
+                {
+                    protocol.EnableLogging = words[1] == "on";
                 }
                 else if (command == "show")
                 {

@@ -11,6 +11,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
   /// <summary>
   /// Queues the commands and polls of an AVSwitcher and sends them to the amplifier one at a time; cuts what
   /// comes back into lines and hands each answer to the AVSwitcher, with the tag of the message it answers.
+  /// Once opened, a connection that fails or drops is tried again every RECONNECT_TIME ms until it is up.
   /// </summary>
   internal class CrestronSharpMsgHandler : IDisposable
   {
@@ -18,6 +19,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
 
     const int CONNECTED = 0x7fff;
     const int DISCONNECTED = 0;
+    const int RECONNECT_TIME = 5000;
 
     public delegate void ConnectStateChangedEventHandler(int newState, int oldState);
     public event ConnectStateChangedEventHandler onConnectStateChanged;
@@ -29,6 +31,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
     TCPSocketClient _client;
     int _state = DISCONNECTED;
     int _pollTime;
+    bool _open;
 
     readonly object _lock = new object();
     Queue<MessageItem> _queue = new Queue<MessageItem>();
@@ -68,11 +71,13 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
 
     public void OpenComms()
     {
+      _open = true;
       _client.Connect();
     }
 
     public void CloseComms()
     {
+      _open = false;
       _pollTimer.Stop();
       _timeoutTimer.Stop();
       if (_client != null)
@@ -164,6 +169,14 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
 
     void _onPollTimer(AsyncTimer firedBy)
     {
+      if (_state != CONNECTED)
+      {
+        if (_open)
+        {
+          _client.Connect(); // the connection failed or dropped: the next try
+        }
+        return;
+      }
       _owner.MessageSendHeartbeat();
       _startPolling();
     }
@@ -192,7 +205,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
         _sendNext();
         return;
       }
-      _pollTimer.Stop();
+      _pollTimer.Start(RECONNECT_TIME);
       _timeoutTimer.Stop();
       lock (_lock)
       {

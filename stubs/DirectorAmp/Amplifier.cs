@@ -47,7 +47,7 @@ namespace DirectorAmp
         private readonly TcpListener _listener;
         private readonly object _lock = new object();
         private readonly List<string> _received = new List<string>();
-        private int _connections;
+        private readonly List<TcpClient> _clients = new List<TcpClient>();
 
         public Amplifier(int port)
         {
@@ -86,12 +86,17 @@ namespace DirectorAmp
         /// <summary>The connections open now.</summary>
         public int Connections
         {
-            get { return _connections; }
+            get { lock (_lock) { return _clients.Count; } }
         }
 
         public void Dispose()
         {
             _listener.Stop();
+            lock (_lock)
+            {
+                // switched off: the connections it has open close too
+                _clients.ForEach(client => client.Close());
+            }
         }
 
         private async Task AcceptLoop()
@@ -113,7 +118,10 @@ namespace DirectorAmp
 
         private async Task Serve(TcpClient client)
         {
-            Interlocked.Increment(ref _connections);
+            lock (_lock)
+            {
+                _clients.Add(client);
+            }
             using (client)
             {
                 NetworkStream stream = client.GetStream();
@@ -147,7 +155,10 @@ namespace DirectorAmp
                     // the driver dropped the connection
                 }
             }
-            Interlocked.Decrement(ref _connections);
+            lock (_lock)
+            {
+                _clients.Remove(client);
+            }
         }
 
         private IEnumerable<string> Answer(string command)

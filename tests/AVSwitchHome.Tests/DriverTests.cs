@@ -116,6 +116,21 @@ namespace AVSwitchHome.Tests
         }
 
         [Fact]
+        public void TheDriverConnectsAgainWhenTheAmplifierComesBack()
+        {
+            AAudioVideoSwitcherProtocol protocol = Start();
+            int port = _amp.Port;
+            _amp.Dispose();
+            Peer.WaitFor(() => !protocol.IsConnected);
+            using (Amplifier amp = new Amplifier(port))
+            {
+                Peer.WaitFor(() => protocol.IsConnected, 10000);
+                protocol.ExtenderSetVolume(protocol.GetExtenderByApiIdentifier("OUTPUT#1"), 40);
+                Peer.WaitFor(() => amp.Zones[1].Volume == 40);
+            }
+        }
+
+        [Fact]
         public void AnAddressThatIsNotIPv4MakesNoConnection()
         {
             _driver.Initialize(IPAddress.IPv6Loopback, _amp.Port);
