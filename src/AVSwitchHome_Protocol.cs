@@ -31,14 +31,14 @@ namespace AVSwitchHome
                     return true;
                 }
 
-                if (EnableLogging)
+                if (EnableLogging && instance != null)
                 {
                     instance.ConsoleCommand("Debug print on");
                     instance.ConsoleCommand("Debug level 2");
                     return true;
                 }
 
-                if (!DBG.Enabled)
+                if (!DBG.Enabled && instance != null)
                 {
                     instance.ConsoleCommand("Debug print off");
                 }
@@ -426,6 +426,7 @@ namespace AVSwitchHome
                         DBG.e(string.Format("RouteVideoInput invalid value, input ====> {0} , output ====> {1}", input,
                             output));
                     }
+                    return;
                 }
 
                 if ((_model == AVSwitcher.Models.D4600) | (_model == AVSwitcher.Models.D2800))

@@ -701,6 +701,8 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       CrestronConsole.PrintLine("CreateTCPConnection,  " + Ip_Address + " port = " + Port);
       TCPSocketClient client = new TCPSocketClient();
       client.Initialise(Ip_Address, Port, 32000);
+      _msgHandlerNew.CloseComms();
+      _msgHandlerNew.Dispose();
       _msgHandlerNew = new CrestronSharpMsgHandler(this);
       _msgHandlerNew.onConnectStateChanged += ConnectionStateChanged;
       _msgHandlerNew.Initialize(client);
@@ -1164,6 +1166,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
         {
           updateVolumeFb((ushort)i, (ushort)zoneTargetVolume[i]);
           zoneVolume[i] = zoneTargetVolume[i];
+          zoneTargetVolume[i] = 0;
         }
       }
     }
@@ -1176,6 +1179,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
         {
           updateBassFb((ushort)i, (ushort)zoneTargetBass[i]);
           zoneBass[i] = zoneTargetBass[i];
+          zoneTargetBass[i] = 0;
         }
       }
     }
@@ -1188,6 +1192,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
         {
           updateTrebleFb((ushort)i, (ushort)zoneTargetTreble[i]);
           zoneTreble[i] = zoneTargetTreble[i];
+          zoneTargetTreble[i] = 0;
         }
       }
     }

@@ -172,6 +172,15 @@ namespace AVSwitchHome.Tests
                 switcher.OnCompleteMessageReceived("Z1vol30", "");
                 Assert.Equal(new[] { "A6,1,40" }, calls);
                 Peer.WaitFor(() => MessageHandlerTests.Has(calls, "A6,1,30"), 6000);
+
+                // the next held report is another zone's: zone 1's old target is not applied again
+                switcher.setVolume(2, 50, "Z");
+                switcher.OnCompleteMessageReceived("Z2vol20", "");
+                Peer.WaitFor(() => MessageHandlerTests.Has(calls, "A6,2,20"), 6000);
+                lock (calls)
+                {
+                    Assert.Equal(new[] { "A6,1,40", "A6,1,30", "A6,2,50", "A6,2,20" }, calls);
+                }
             }
         }
 

@@ -4,8 +4,10 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Janus.Comms;
 using Janus.Discovery;
@@ -49,6 +51,57 @@ namespace AVSwitchHome.Tests
             }
         }
 
+        [Fact]
+        public void WebSocketConnectsAgainAfterARefusedUpgradeAndADisconnection()
+        {
+            using (Peer peer = new Peer())
+            {
+                WebSocket socket = new WebSocket();
+                List<string> received = new List<string>();
+                socket.onReceivedFromNetwork += data => { lock (received) { received.Add(Ascii(data)); } };
+                socket.Initialise("127.0.0.1", peer.Port, 4096, "/events");
+
+                // a disconnection before the answer, with no status listener
+                socket.Connect();
+                peer.Accept();
+                peer.ReadUntil("\r\n\r\n");
+                socket.Disconnect();
+
+                // a refused upgrade closes the connection
+                bool closed = false;
+                socket.SocketStatusChange += (source, status) => closed |= status == Janus.Comms.Socket.J_SocketStatus.DISCONNECTED;
+                socket.Connect();
+                peer.Accept();
+                peer.ReadUntil("\r\n\r\n");
+                peer.Send("HTTP/1.1 404 Not Found\r\n\r\n");
+                Assert.Equal(-1, peer.Stream.ReadByte());
+                Peer.WaitFor(() => closed);
+
+                // the next try asks once, and a frame in the same read as the answer arrives
+                socket.Connect();
+                peer.Accept();
+                peer.ReadUntil("\r\n\r\n");
+                peer.Stream.Write(Encoding.ASCII.GetBytes("HTTP/1.1 101 Switching Protocols\r\n\r\n").Concat(new byte[] { 0x81, 2, (byte)'h', (byte)'i' }).ToArray());
+                Peer.WaitFor(() => MessageHandlerTests.Has(received, "hi"));
+                socket.SendData(Encoding.ASCII.GetBytes("x"));
+                Assert.Equal(0x81, peer.Stream.ReadByte());
+
+                // after a disconnection, with no status listener, each frame comes once
+                socket.Disconnect();
+                socket.Connect();
+                peer.Accept();
+                peer.ReadUntil("\r\n\r\n");
+                peer.Send("HTTP/1.1 101 Switching Protocols\r\n\r\n");
+                peer.Stream.Write(new byte[] { 0x81, 2, (byte)'y', (byte)'o' });
+                peer.Stream.Write(new byte[] { 0x81, 2, (byte)'g', (byte)'o' });
+                Peer.WaitFor(() => MessageHandlerTests.Has(received, "go"));
+                lock (received)
+                {
+                    Assert.Equal(new[] { "hi", "yo", "go" }, received);
+                }
+            }
+        }
+
         private static void Exchange(SocketClient client, X509Certificate2 certificate)
         {
             using (Peer peer = new Peer())
@@ -66,8 +119,13 @@ namespace AVSwitchHome.Tests
                 peer.Send("pong");
                 Peer.WaitFor(() => received == "pong");
 
-                peer.Dispose();
+                peer.Stream.Dispose();
                 Peer.WaitFor(() => connected == false);
+
+                // the client connects again after the drop
+                client.ConnectTo("127.0.0.1", peer.Port);
+                peer.Accept(certificate);
+                Peer.WaitFor(() => connected == true);
             }
         }
 
@@ -121,6 +179,19 @@ namespace AVSwitchHome.Tests
             return url;
         }
 
+        /// <summary>Whether an Authorization header holds the digest answer of user and pass for the method.</summary>
+        private static bool DigestMatches(string method, string authorization)
+        {
+            if (!authorization.StartsWith("Digest "))
+            {
+                return false;
+            }
+            Dictionary<string, string> field = Regex.Matches(authorization, "(\\w+)=\"?([^\",]*)").ToDictionary(m => m.Groups[1].Value, m => m.Groups[2].Value);
+            Func<string, string> md5 = text => Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(text)));
+            string qop = field.ContainsKey("qop") ? ":" + field["nc"] + ":" + field["cnonce"] + ":" + field["qop"] : "";
+            return field["response"] == md5(md5("user:" + field["realm"] + ":pass") + ":" + field["nonce"] + qop + ":" + md5(method + ":" + field["uri"]));
+        }
+
         [Fact]
         public void HttpClientAnswersDigestKeepsTheSessionAndPosts()
         {
@@ -132,10 +203,12 @@ namespace AVSwitchHome.Tests
                     string authorization = context.Request.Headers["Authorization"] ?? "";
                     string body = new StreamReader(context.Request.InputStream).ReadToEnd();
                     seen.Add(context.Request.HttpMethod + " " + authorization.Split(' ')[0] + " " + context.Request.Headers["Cookie"]);
-                    if (context.Request.Url.AbsolutePath == "/login" && !authorization.StartsWith("Digest"))
+                    if (context.Request.Url.AbsolutePath != "/data" && !DigestMatches(context.Request.HttpMethod, authorization))
                     {
+                        // a usual challenge: spaces after commas, a padded nonce, a list of qop; /old's has no qop
                         context.Response.StatusCode = 401;
-                        context.Response.AddHeader("WWW-Authenticate", "Digest realm=\"r\",nonce=\"n\",qop=\"auth\"");
+                        context.Response.AddHeader("WWW-Authenticate", context.Request.Url.AbsolutePath == "/login"
+                            ? "Digest realm=\"r\", nonce=\"bj0=\", qop=\"auth,auth-int\"" : "Digest realm=\"r\", nonce=\"n\"");
                         return;
                     }
                     if (context.Request.Url.AbsolutePath == "/login")
@@ -152,6 +225,7 @@ namespace AVSwitchHome.Tests
                 Assert.StartsWith("GET Digest", seen[1]);
                 Assert.Equal("echo", client.PostRequest(url + "data", "echo"));
                 Assert.Equal("POST Basic session_id=s42", seen[2]);
+                Assert.Equal("again", client.PostRequest(url + "old", "again"));
             }
         }
 
@@ -187,29 +261,49 @@ namespace AVSwitchHome.Tests
             using (UdpClient responder = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)))
             using (HttpListener listener = new HttpListener())
             {
-                string url = Serve(listener, context => context.Response.OutputStream.Write(Encoding.ASCII.GetBytes(
-                    "<root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device><deviceType>urn:amp</deviceType>"
-                    + "<friendlyName>Den Amp</friendlyName><manufacturer>AudioControl</manufacturer><manufacturerURL>u</manufacturerURL>"
-                    + "<modelDescription>d</modelDescription><modelName>D2800</modelName><modelNumber>1</modelNumber>"
-                    + "<serialNumber>2</serialNumber><UDN>uuid:3</UDN></device></root>")));
+                // each description is named by its path; partial's lacks the serial number
+                string url = Serve(listener, context =>
+                {
+                    string name = context.Request.Url.AbsolutePath.Trim('/');
+                    context.Response.OutputStream.Write(Encoding.ASCII.GetBytes(
+                        "<root xmlns=\"urn:schemas-upnp-org:device-1-0\"><device><deviceType>urn:amp</deviceType>"
+                        + "<friendlyName>" + name + "</friendlyName><manufacturer>AudioControl</manufacturer><manufacturerURL>u</manufacturerURL>"
+                        + "<modelDescription>d</modelDescription><modelName>D2800</modelName><modelNumber>1</modelNumber>"
+                        + (name == "partial" ? "" : "<serialNumber>2</serialNumber>") + "<UDN>uuid:3</UDN></device></root>"));
+                });
                 Environment.SetEnvironmentVariable("CRESTRON_UDP_REMOTE", "127.0.0.1:" + ((IPEndPoint)responder.Client.LocalEndPoint).Port);
                 UpnpDiscoverer discoverer = new UpnpDiscoverer();
                 try
                 {
-                    UpnpDevice found = null;
-                    discoverer.OnDiscovery += device => found = device;
-                    discoverer.StartDiscovery("upnp:rootdevice");
-
+                    List<UpnpDevice> found = new List<UpnpDevice>();
+                    discoverer.OnDiscovery += device => { lock (found) { found.Add(device); } };
+                    Func<string[]> names = () => { lock (found) { return found.Select(device => device.FriendlyName).ToArray(); } };
                     responder.Client.ReceiveTimeout = 5000;
-                    IPEndPoint from = null;
-                    Assert.StartsWith("M-SEARCH * HTTP/1.1", Ascii(responder.Receive(ref from)));
-                    byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nLOCATION: " + url + "description.xml\r\n\r\n");
-                    responder.Send(reply, reply.Length, from);
+                    Action<string[]> answer = paths =>
+                    {
+                        IPEndPoint from = null;
+                        Assert.StartsWith("M-SEARCH * HTTP/1.1", Ascii(responder.Receive(ref from)));
+                        foreach (string path in paths)
+                        {
+                            byte[] reply = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nLOCATION: " + url + path + "\r\n\r\n");
+                            responder.Send(reply, reply.Length, from);
+                        }
+                    };
 
-                    Peer.WaitFor(() => found != null);
-                    Assert.Equal("Den Amp", found.FriendlyName);
-                    Assert.Equal("D2800", found.ModelName);
-                    Assert.Equal("127.0.0.1", found.Ip);
+                    // a description that lacks an element is no discovery
+                    discoverer.StartDiscovery("upnp:rootdevice");
+                    answer(new[] { "partial", "den" });
+                    Peer.WaitFor(() => names().Contains("den"));
+                    Assert.Equal(new[] { "den" }, names());
+                    Assert.Equal("D2800", found[0].ModelName);
+                    Assert.Equal("127.0.0.1", found[0].Ip);
+
+                    // stopped and started again, each answer is one discovery
+                    discoverer.StopDiscovery();
+                    discoverer.StartDiscovery("upnp:rootdevice");
+                    answer(new[] { "den", "other" });
+                    Peer.WaitFor(() => names().Contains("other"));
+                    Assert.Equal(new[] { "den", "den", "other" }, names());
                 }
                 finally
                 {
@@ -245,9 +339,19 @@ namespace AVSwitchHome.Tests
                 Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "status" });
                 Assert.Contains("Debug level: 1", log);
                 Assert.Contains("Debug subsystem pattern: -Tests*", log);
+
+                // a rolling trace raised to more blocks than it was made with goes on in the blocks it has
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "print", "off" });
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "rolling", "on" });
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "subsystems", "*,rolling_trace_blocks=60" });
+                for (int i = 0; i < 51000; i++)
+                {
+                    debug.e("trace line");
+                }
             }
             finally
             {
+                Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "rolling", "off" });
                 Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "subsystems", "*" });
                 Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "level", "0" });
                 Janus.Debug.Debug.ConsoleCommand(new[] { "debug", "print", "off" });

@@ -33,7 +33,7 @@ namespace Crestron.SimplSharp
         }
     }
 
-    public class CCriticalSection
+    public class CCriticalSection : IDisposable
     {
         private readonly object _lock = new object();
 
@@ -45,6 +45,11 @@ namespace Crestron.SimplSharp
         public void Leave()
         {
             Monitor.Exit(_lock);
+        }
+
+        /// <summary>A monitor holds nothing to free.</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -70,6 +70,11 @@ namespace Janus.Debug
         public bool Enabled { get { return _debugPrint; } }
         public uint Level { get { return _debugLevel; } }
 
+        static Debug()
+        {
+            _processSubSystemPatterns(_debugSubSystems);
+        }
+
         public Debug()
         {
             _prefix = "";
@@ -117,7 +122,7 @@ namespace Janus.Debug
                 if (_rollingTrace[_rtIndex].Count >= ROLLING_TRACE_BLOCK_SIZE)
                 {
                     _rtIndex++;
-                    if (_rtIndex >= _rollingTraceBlocks)
+                    if (_rtIndex >= _rollingTrace.Length)
                     {
                         _rtIndex = 0;
                     }
@@ -163,12 +168,12 @@ namespace Janus.Debug
             if (_rtIndex == UInt32.MaxValue)
                 return; // no rolling trace.
 
-            for (uint i = _rtIndex; i < _rollingTraceBlocks; i++)
+            for (uint i = _rtIndex + 1; i < _rollingTrace.Length; i++)
             {
                 _dumpRollingTraceBlock(i, filter);
             }
 
-            for (uint i = 0; i < _rtIndex; i++)
+            for (uint i = 0; i <= _rtIndex; i++)
             {
                 _dumpRollingTraceBlock(i, filter);
             }

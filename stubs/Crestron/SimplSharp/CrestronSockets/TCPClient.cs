@@ -31,6 +31,7 @@ namespace Crestron.SimplSharp.CrestronSockets
         private readonly object _writeLock = new object();
         private TcpClient _tcp;
         private Stream _stream;
+        private bool _disposed;
 
         protected TCPClientBase(string addressToConnectTo, int port, int bufferSize)
         {
@@ -56,6 +57,7 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         protected SocketErrorCodes ConnectAsync(Action<T> callback)
         {
+            ObjectDisposedException.ThrowIf(_disposed, this);
             DisconnectFromServer();
             ClientStatus = SocketStatus.SOCKET_STATUS_WAITING;
             Task.Run(async () =>
@@ -151,6 +153,7 @@ namespace Crestron.SimplSharp.CrestronSockets
 
         public void Dispose()
         {
+            _disposed = true;
             DisconnectFromServer();
         }
     }

@@ -107,7 +107,7 @@ namespace Crestron.SimplSharp.Net.Http
         public HttpClientResponse Response { get; set; }
     }
 
-    public class HttpClient
+    public class HttpClient : IDisposable
     {
         public string UserName { get; set; }
 
@@ -197,6 +197,11 @@ namespace Crestron.SimplSharp.Net.Http
                     response.ContentBytes = reply.Content.ReadAsByteArrayAsync().Result;
                 }
             }
+        }
+
+        /// <summary>Each Send makes and frees its own connection: nothing is held between requests.</summary>
+        public void Dispose()
+        {
         }
     }
 }

@@ -37,6 +37,10 @@ namespace Janus.Utils
 		{
 			if(!_disposed)
 			{
+				if (disposing)
+				{
+					_lock.Dispose();
+				}
 				_disposed = true;
 			}
 		}

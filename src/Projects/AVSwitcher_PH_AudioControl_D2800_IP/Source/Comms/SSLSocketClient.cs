@@ -179,6 +179,7 @@ namespace Janus.Comms
 				default:
 					s = Socket.J_SocketStatus.DISCONNECTED;
 					_client.Dispose();
+					_client = null;
 					break;
 			}
 			//Raise our Event

@@ -92,8 +92,16 @@ namespace Janus.Comms
 		public override void ConnectTo(string host, int port, int bufferSize)
 		{
 			DBG.d("Connect to: " + host + ":" + port + " with a buffer of: " + bufferSize + " bytes");
+			if (_client != null) {
+				_client.Dispose();
+			}
 			_client = new UDPServer(host, port, bufferSize);
-			_client.EnableUDPServer();
+			SocketErrorCodes ret = _client.EnableUDPServer();
+			if (ret != SocketErrorCodes.SOCKET_OK) {
+				DBG.e("UDP Error: " + ret.ToString());
+				Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
+				return;
+			}
 			_client.ReceiveDataAsync(_onCrestronSocketReceive);
 			Raise_SocketStatusChange(this, J_SocketStatus.CONNECTED);
 		}

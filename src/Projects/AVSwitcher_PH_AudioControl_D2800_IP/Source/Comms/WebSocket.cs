@@ -207,8 +207,10 @@ namespace Janus.Comms
 				TcpClient.SendData(System.Text.Encoding.ASCII.GetBytes(upgradeString));
 			} else {
 				Raise_SocketStatusChange(this, clientSocketStatus);
-				if (onConnectionStatusChanged != null && 0 == (int)clientSocketStatus) {
-					onConnectionStatusChanged(false);
+				if (0 == (int)clientSocketStatus) {
+					if (onConnectionStatusChanged != null) {
+						onConnectionStatusChanged(false);
+					}
 					TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
 					TcpClient.DataRX -= pre_negotiated_RX;
 					TcpClient.DataTX -= pre_negotiated_TX;
@@ -233,7 +235,15 @@ namespace Janus.Comms
 					if(onConnectionStatusChanged != null) {
 						onConnectionStatusChanged(true);
 					}
+					// a first frame can come in the same read as the answer: it follows the header's end
+					byte[] rest = new byte[pre_negotiated_buffer.Length - pre_negotiated_buffer.IndexOf("\r\n\r\n") - 4];
+					Array.Copy(theData, theData.Length - rest.Length, rest, 0, rest.Length);
+					RX(this, rest);
 				} else {
+					TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+					TcpClient.DataRX -= pre_negotiated_RX;
+					TcpClient.DataTX -= pre_negotiated_TX;
+					TcpClient.Disconnect();
 					Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 					if(onConnectionStatusChanged != null) {
 						onConnectionStatusChanged(false);
@@ -252,8 +262,10 @@ namespace Janus.Comms
 		{
 			DBG.d("ConnectionChange: " + clientSocketStatus);
 			Raise_SocketStatusChange(this, clientSocketStatus);
-			if (onConnectionStatusChanged != null && 0 == (int)clientSocketStatus) {
-				onConnectionStatusChanged(false);
+			if (0 == (int)clientSocketStatus) {
+				if (onConnectionStatusChanged != null) {
+					onConnectionStatusChanged(false);
+				}
 				TcpClient.DataRX -= RX;
 				TcpClient.DataTX -= TX;
 				TcpClient.SocketStatusChange -= ConnectionChange;
@@ -343,7 +355,9 @@ namespace Janus.Comms
 				repeat = false;
 				if (posInBuffer != 0) {
 					if (0x0 != RXBuffer[0] >> 4 && 0x8 != RXBuffer[0] >> 4) {
+						posInBuffer = 0;
 						TcpClient.Disconnect();
+						return;
 					}
 					if (posInBuffer >= 2) {
 						 if ((RXBuffer[1] & 0b10000000) == 0b10000000) {
@@ -421,7 +435,7 @@ namespace Janus.Comms
 									for (long i = lengthSize, j = k; i < length + lengthSize && posInSecondaryBuffer < secondaryBuffer.Length; i++, j++) {
 										secondaryBuffer[posInSecondaryBuffer] = RXBuffer[i];
 										if (masked == true) {
-											secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[j] ^ mask[j % 4]);
+											secondaryBuffer[posInSecondaryBuffer] = (byte)(secondaryBuffer[posInSecondaryBuffer] ^ mask[j % 4]);
 										}
 										posInSecondaryBuffer++;
 									}
@@ -432,7 +446,12 @@ namespace Janus.Comms
 								extractedData = new byte[0];
 								break;
 							case 0x9: //PING
-								something = ToWebSocketPacket(extractedData);
+								// the pong carries the ping's data
+								something = new byte[length];
+								for (int i = 0; i < length; i++) {
+									something[i] = (byte)(RXBuffer[lengthSize + i] ^ mask[i % 4]);
+								}
+								something = ToWebSocketPacket(something);
 								something[0] = 0x8A;
 								TcpClient.SendDataASync(something);
 								extractedData = new byte[0];

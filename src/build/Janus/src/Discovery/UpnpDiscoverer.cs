@@ -28,6 +28,8 @@ namespace Janus.Discovery
         {
             DBG.i("Starting discovery");
             _serviceType = serviceType;
+            udp.DataRX -= new Comms.Socket.J_SocketRXEventHandler(DataReceive);
+            udp.SocketStatusChange -= new Comms.Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
             udp.DataRX += new Comms.Socket.J_SocketRXEventHandler(DataReceive);
             udp.SocketStatusChange += new Comms.Socket.J_SocketStatusChangeEventHandler(OnConnectionChange);
             udp.ConnectTo("239.255.255.250", 1900);
@@ -149,6 +151,7 @@ namespace Janus.Discovery
                                 }
                                 catch
                                 {
+                                    returnDevice = null;
                                 }
 
                                 if (returnDevice != null)

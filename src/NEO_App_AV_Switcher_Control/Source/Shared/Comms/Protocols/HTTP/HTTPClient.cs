@@ -72,6 +72,7 @@ namespace Janus.Comms
                     client.Accept = _client.Accept;
                     client.Timeout = _client.Timeout;
                     client.TimeoutEnabled = _client.TimeoutEnabled;
+                    _client.Dispose();
                     _client = client;
                     throw e;
                 }

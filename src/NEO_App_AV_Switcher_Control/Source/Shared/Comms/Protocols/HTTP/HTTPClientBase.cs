@@ -6,6 +6,7 @@ using Crestron.SimplSharp;
 using Tinderbox;
 using Janus.Debug;
 using System.Text;
+using System.Text.RegularExpressions;
 
 using Crestron.SimplSharp.Net.Http;
 using Crestron.SimplSharp.Net.Https;
@@ -133,15 +134,15 @@ namespace Janus.Comms
             byte[] ha1 = md5.ComputeHash(Encoding.UTF8.GetBytes(Username + ":" + realm + ":" + Password));
 
             // HA2 = method:uri
-            byte[] ha2 = md5.ComputeHash(Encoding.UTF8.GetBytes("GET" + ":" + path));
+            byte[] ha2 = md5.ComputeHash(Encoding.UTF8.GetBytes(req.Method + ":" + path));
 
             // Other params
             string cnonce = GenerateRandomNonce();
             string nc = "00000001";
 
             // Make response based on RFC standards
-            // Response = MD5(HA1:serverNonce:nonceCounter:clientNonce:qop:HA2)
-            byte[] response = md5.ComputeHash(Encoding.UTF8.GetBytes(GetHexString(ha1) + ":" + nonce + ":" + nc + ":" + cnonce + ":" + qop + ":" + GetHexString(ha2)));
+            // Response = MD5(HA1:serverNonce:nonceCounter:clientNonce:qop:HA2), or MD5(HA1:serverNonce:HA2) without qop
+            byte[] response = md5.ComputeHash(Encoding.UTF8.GetBytes(GetHexString(ha1) + ":" + nonce + (qop == null ? "" : ":" + nc + ":" + cnonce + ":" + qop) + ":" + GetHexString(ha2)));
             string responseHexString = GetHexString(response);
 
             // Make a new copy of the headers
@@ -152,7 +153,7 @@ namespace Janus.Comms
             }
 
             // Add the authorization header w/ response
-            copiedHeaders["Authorization"] = "Digest username=\"" + Username + "\",realm=\"" + realm + "\",nonce=\"" + nonce + "\",uri=\"" + path + "\",qop=\"" + qop + "\",nc=" + nc + ",cnonce=\"" + cnonce + "\",response=\"" + responseHexString + "\"";
+            copiedHeaders["Authorization"] = "Digest username=\"" + Username + "\",realm=\"" + realm + "\",nonce=\"" + nonce + "\",uri=\"" + path + (qop == null ? "" : "\",qop=\"" + qop + "\",nc=" + nc + ",cnonce=\"" + cnonce) + "\",response=\"" + responseHexString + "\"";
 
             copiedHeaders["Xsess"] = "y";
 
@@ -280,7 +281,7 @@ namespace Janus.Comms
                 {
                     if (response.Headers.ContainsKey("XWWW-Authenticate") || response.Headers.ContainsKey("WWW-Authenticate"))
                     {
-                        if (!response.Headers.ContainsKey("Authorization"))
+                        if (!req.Headers.ContainsKey("Authorization"))
                         {
                             // Split the authentication header up
                             string authHeader;
@@ -289,12 +290,14 @@ namespace Janus.Comms
                             else
                                 authHeader = response.Headers["WWW-Authenticate"];
                             authHeader = authHeader.Replace("Digest ", "");
-                            string[] authHeaderVariables = authHeader.Split(',');
-                            Dictionary<string, string> authHeaderDict = authHeaderVariables.Select(value => value.Split('=')).ToDictionary(pair => pair[0], pair => pair[1].Replace("\"", ""));
+                            MatchCollection authHeaderVariables = Regex.Matches(authHeader, "(\\w+)=(\"[^\"]*\"|[^,]*)");
+                            Dictionary<string, string> authHeaderDict = authHeaderVariables.Cast<Match>().ToDictionary(pair => pair.Groups[1].Value, pair => pair.Groups[2].Value.Trim().Replace("\"", ""));
+                            string qop;
+                            authHeaderDict.TryGetValue("qop", out qop);
 
                             // Create the request
                             req = response.CommsRequest.Request;
-                            req.Headers = GenerateDigestHeaders(req, authHeaderDict["realm"], authHeaderDict["nonce"], authHeaderDict["qop"]);
+                            req.Headers = GenerateDigestHeaders(req, authHeaderDict["realm"], authHeaderDict["nonce"], qop == null ? null : "auth");
                             comms = CreateRequest(req);
                             response = comms.send(timeout);
                         }
@@ -416,7 +419,7 @@ namespace Janus.Comms
         {
             string url = System.Text.Encoding.ASCII.GetString(data, 0, data.Length);
             string result = GetRequest(url, null);
-            if (result != null && result.Length > 0)
+            if (result != null && result.Length > 0 && onReceivedFromNetwork != null)
                 onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(result));
         }
 
@@ -431,19 +434,19 @@ namespace Janus.Comms
                 case "POST":
                     {
                         string result = PostRequest(msg.Url, msg.Data, msg.Headers);
-                        if (result != null && result.Length > 0)
+                        if (result != null && result.Length > 0 && onReceivedFromNetwork != null)
                             onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(result));
                     }
                     break;
                 case "PUT": {
                         string result = PutRequest(msg.Url, msg.Data, msg.Headers);
-                        if (result != null && result.Length > 0)
+                        if (result != null && result.Length > 0 && onReceivedFromNetwork != null)
                             onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(result));
                     }
                     break;
                 case "GET": {
                         string result = GetRequest(msg.Url, msg.Headers);
-                        if (result != null && result.Length > 0)
+                        if (result != null && result.Length > 0 && onReceivedFromNetwork != null)
                             onReceivedFromNetwork(System.Text.Encoding.ASCII.GetBytes(result));
                     }
                     break;

@@ -76,6 +76,7 @@ namespace Janus.Comms
                     client.TimeoutEnabled = _client.TimeoutEnabled;
                     client.HostVerification = _client.HostVerification;
                     client.PeerVerification = _client.PeerVerification;
+                    _client.Dispose();
                     _client = client;
                     throw e;
                 }
