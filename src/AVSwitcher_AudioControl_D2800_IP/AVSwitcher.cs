@@ -653,8 +653,8 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       {
         switch (zone)
         {
-          case (int)5:
-          case (int)6:
+          case 5:
+          case 6:
             DigitalOutArrayCallbackFn((uint)DigitalArrayJoin.POWER, Convert.ToUInt32(zone + 4), (uint)state);
             break;
           default:
@@ -1164,7 +1164,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       {
         if (zoneTargetVolume[i] > 0)
         {
-          updateVolumeFb((ushort)i, (ushort)zoneTargetVolume[i]);
+          updateVolumeFb(i, zoneTargetVolume[i]);
           zoneVolume[i] = zoneTargetVolume[i];
           zoneTargetVolume[i] = 0;
         }
@@ -1177,7 +1177,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       {
         if (zoneTargetBass[i] > 0)
         {
-          updateBassFb((ushort)i, (ushort)zoneTargetBass[i]);
+          updateBassFb(i, zoneTargetBass[i]);
           zoneBass[i] = zoneTargetBass[i];
           zoneTargetBass[i] = 0;
         }
@@ -1190,7 +1190,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
       {
         if (zoneTargetTreble[i] > 0)
         {
-          updateTrebleFb((ushort)i, (ushort)zoneTargetTreble[i]);
+          updateTrebleFb(i, zoneTargetTreble[i]);
           zoneTreble[i] = zoneTargetTreble[i];
           zoneTargetTreble[i] = 0;
         }

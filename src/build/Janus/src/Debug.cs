@@ -249,22 +249,22 @@ namespace Janus.Debug
 
         public void msg(string msgText)
         {
-            msg((object)msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
         }
 
         public void msg(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
         }
 
         public void msg(string msgText, uint level)
         {
-            msg((object)msgText, "", level, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", level, _MAX_DEBUG_LENGTH);
         }
 
         public void msg(string msgText, string subsystem, uint level)
         {
-            msg((object)msgText, subsystem, level, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, level, _MAX_DEBUG_LENGTH);
         }
 
         public void msg(Func<string> msgText)
@@ -334,17 +334,17 @@ namespace Janus.Debug
 
         public void e(string msgText)
         {
-            msg((object)msgText, "", LEVEL_ERROR, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_ERROR, _MAX_DEBUG_LENGTH);
         }
 
         public void e(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_ERROR, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_ERROR, _MAX_DEBUG_LENGTH);
         }
 
         public void e(string msgText, string subsystem, uint maxDebugLen)
         {
-            msg((object)msgText, subsystem, LEVEL_ERROR, maxDebugLen);
+            msg(msgText, subsystem, LEVEL_ERROR, maxDebugLen);
         }
 
         public void e(Func<string> msgText)
@@ -364,17 +364,17 @@ namespace Janus.Debug
 
         public void w(string msgText)
         {
-            msg((object)msgText, "", LEVEL_WARNING, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_WARNING, _MAX_DEBUG_LENGTH);
         }
 
         public void w(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_WARNING, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_WARNING, _MAX_DEBUG_LENGTH);
         }
 
         public void w(string msgText, string subsystem, uint maxDebugLen)
         {
-            msg((object)msgText, subsystem, LEVEL_WARNING, maxDebugLen);
+            msg(msgText, subsystem, LEVEL_WARNING, maxDebugLen);
         }
 
         public void w(Func<string> msgText)
@@ -394,17 +394,17 @@ namespace Janus.Debug
 
         public void i(string msgText)
         {
-            msg((object)msgText, "", LEVEL_INFO, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_INFO, _MAX_DEBUG_LENGTH);
         }
 
         public void i(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_INFO, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_INFO, _MAX_DEBUG_LENGTH);
         }
 
         public void i(string msgText, string subsystem, uint maxDebugLen)
         {
-            msg((object)msgText, subsystem, LEVEL_INFO, maxDebugLen);
+            msg(msgText, subsystem, LEVEL_INFO, maxDebugLen);
         }
 
         public void i(Func<string> msgText)
@@ -424,17 +424,17 @@ namespace Janus.Debug
 
         public void d(string msgText)
         {
-            msg((object)msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
         }
 
         public void d(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_DEBUG, _MAX_DEBUG_LENGTH);
         }
 
         public void d(string msgText, string subsystem, uint maxDebugLen)
         {
-            msg((object)msgText, subsystem, LEVEL_DEBUG, maxDebugLen);
+            msg(msgText, subsystem, LEVEL_DEBUG, maxDebugLen);
         }
 
         public void d(Func<string> msgText)
@@ -454,17 +454,17 @@ namespace Janus.Debug
 
         public void v(string msgText)
         {
-            msg((object)msgText, "", LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
+            msg(msgText, "", LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
         }
 
         public void v(string msgText, string subsystem)
         {
-            msg((object)msgText, subsystem, LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
+            msg(msgText, subsystem, LEVEL_VERBOSE, _MAX_DEBUG_LENGTH);
         }
 
         public void v(string msgText, string subsystem, uint maxDebugLen)
         {
-            msg((object)msgText, subsystem, LEVEL_VERBOSE, maxDebugLen);
+            msg(msgText, subsystem, LEVEL_VERBOSE, maxDebugLen);
         }
 
         public void v(Func<string> msgText)
@@ -731,7 +731,7 @@ namespace Janus.Debug
                         int? level = Int.ParseOrNull(command[2]);
                         if (level == null || level < 0 || level > LEVEL_MAX)
                         {
-                            ConsoleOut("debug level <0-" + (int)LEVEL_MAX + ">");
+                            ConsoleOut("debug level <0-" + LEVEL_MAX + ">");
                         }
                         else
                         {
@@ -794,7 +794,7 @@ namespace Janus.Debug
         private static void _debugHelp()
         {
             ConsoleOut("Debug commands:");
-            ConsoleOut("debug level <0-" + (int)LEVEL_MAX + ">");
+            ConsoleOut("debug level <0-" + LEVEL_MAX + ">");
             ConsoleOut("debug rolling <on|off|print>");
             ConsoleOut("debug print <on|off>");
             ConsoleOut("debug showsubsystem <on|off>");

@@ -280,7 +280,7 @@ namespace Janus.Comms
 			if (theData.Length > 0) {
 				DBG.d("Received: " + theData.Length + " bytes");
 				try {
-					Array.Copy(theData, 0, RXBuffer, (int)posInBuffer, theData.Length);
+					Array.Copy(theData, 0, RXBuffer, posInBuffer, theData.Length);
 					posInBuffer += theData.Length;
 					AddDataToSecondBuffer();
 					DBG.v("Bytes in buffer: " + posInBuffer);

@@ -86,7 +86,7 @@ namespace Janus.Comms
         /// <param name="password"></param>
         public void Initialise(string userName, string password)
         {
-            Initialise(userName, password, (string)null);
+            Initialise(userName, password, null);
         }
 
         /// <summary>
