@@ -1305,10 +1305,10 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
             updateGroup(zone, Int32.Parse(value));
             break;
           case "ass":
-            updateBass(zone, Int32.Parse(value) + 10);
+            updateBass(zone, Int32.Parse(value) + (int)Bass.OFFSET);
             break;
           case "treble":
-            updateTreble(zone, Int32.Parse(value) + 10);
+            updateTreble(zone, Int32.Parse(value) + (int)Treble.OFFSET);
             break;
           default:
             DBG.v("RX CMD : Not Processed : " + cmd);
@@ -1347,7 +1347,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
     void ConnectionStateChanged(int newState, int oldState)
     {
 
-      if (newState == 0x7fff)
+      if (newState == CrestronSharpMsgHandler.CONNECTED)
       {
         DBG.d("CONNECTED");
         if (_connected != true || _connected == null)

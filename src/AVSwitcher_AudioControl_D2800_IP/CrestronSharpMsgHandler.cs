@@ -17,7 +17,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
   {
     protected static readonly Janus.Debug.Debug DBG = new Janus.Debug.Debug(typeof(CrestronSharpMsgHandler).FullName);
 
-    const int CONNECTED = 0x7fff;
+    internal const int CONNECTED = 0x7fff;
     const int DISCONNECTED = 0;
     const int RECONNECT_TIME = 5000;
 

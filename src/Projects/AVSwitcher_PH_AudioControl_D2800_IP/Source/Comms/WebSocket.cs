@@ -207,7 +207,7 @@ namespace Janus.Comms
 				TcpClient.SendData(System.Text.Encoding.ASCII.GetBytes(upgradeString));
 			} else {
 				Raise_SocketStatusChange(this, clientSocketStatus);
-				if (0 == (int)clientSocketStatus) {
+				if (J_SocketStatus.DISCONNECTED == clientSocketStatus) {
 					if (onConnectionStatusChanged != null) {
 						onConnectionStatusChanged(false);
 					}
@@ -262,7 +262,7 @@ namespace Janus.Comms
 		{
 			DBG.d("ConnectionChange: " + clientSocketStatus);
 			Raise_SocketStatusChange(this, clientSocketStatus);
-			if (0 == (int)clientSocketStatus) {
+			if (J_SocketStatus.DISCONNECTED == clientSocketStatus) {
 				if (onConnectionStatusChanged != null) {
 					onConnectionStatusChanged(false);
 				}
