@@ -453,7 +453,7 @@ namespace Janus.Crestron.AudioControl.DirectorSeries
           break;
         case (int)csvMap.BASS:
           convInt = Int32.Parse(value);
-          convInt += (int)Treble.OFFSET;
+          convInt += (int)Bass.OFFSET;
           updateBass(zone, convInt);
           break;
         case (int)csvMap.TREBLE:

@@ -409,7 +409,7 @@ namespace Janus.Comms
 							mask[3] = RXBuffer[lengthSize - 1];
 						}
 						int opCode = (RXBuffer[0] & 0x0F);
-						byte[] something;
+						byte[] pong;
 						switch (opCode) {
 							case 0x0: //continuation
 							case 0x1: //text
@@ -447,13 +447,13 @@ namespace Janus.Comms
 								break;
 							case 0x9: //PING
 								// the pong carries the ping's data
-								something = new byte[length];
+								pong = new byte[length];
 								for (int i = 0; i < length; i++) {
-									something[i] = (byte)(RXBuffer[lengthSize + i] ^ mask[i % 4]);
+									pong[i] = (byte)(RXBuffer[lengthSize + i] ^ mask[i % 4]);
 								}
-								something = ToWebSocketPacket(something);
-								something[0] = 0x8A;
-								TcpClient.SendDataASync(something);
+								pong = ToWebSocketPacket(pong);
+								pong[0] = 0x8A;
+								TcpClient.SendDataASync(pong);
 								extractedData = new byte[0];
 								break;
 							case 0xA: //PONG
