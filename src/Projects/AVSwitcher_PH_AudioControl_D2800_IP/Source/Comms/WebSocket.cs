@@ -224,10 +224,10 @@ namespace Janus.Comms
 			if (pre_negotiated_buffer.Contains("\r\n\r\n")) {
 				DBG.v("Upgrade Response: \r\n" + pre_negotiated_buffer);
 				
+				TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
+				TcpClient.DataRX -= pre_negotiated_RX;
+				TcpClient.DataTX -= pre_negotiated_TX;
 				if (pre_negotiated_buffer.IndexOf("HTTP/1.1 101 Switching Protocols") == 0) {
-					TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
-					TcpClient.DataRX -= pre_negotiated_RX;
-					TcpClient.DataTX -= pre_negotiated_TX;
 					TcpClient.SocketStatusChange += ConnectionChange;
 					TcpClient.DataRX += RX;
 					TcpClient.DataTX += TX;
@@ -240,9 +240,6 @@ namespace Janus.Comms
 					Array.Copy(theData, theData.Length - rest.Length, rest, 0, rest.Length);
 					RX(this, rest);
 				} else {
-					TcpClient.SocketStatusChange -= pre_negotiated_ConnectionChange;
-					TcpClient.DataRX -= pre_negotiated_RX;
-					TcpClient.DataTX -= pre_negotiated_TX;
 					TcpClient.Disconnect();
 					Raise_SocketStatusChange(this, J_SocketStatus.DISCONNECTED);
 					if(onConnectionStatusChanged != null) {
